@@ -274,6 +274,13 @@ public static class DamagePatch
             // Skips the call when the multiplier is about 1, so hits with no talent involved keep
             // their damage untouched.
             if (!Mathf.Approximately(multiplier, 1f)) hit.m_damage.Modify(multiplier);
+
+            // Life steal heals the local attacker a percent of the final damage.
+            if (hit.GetAttacker() is Player thief && thief != __instance && thief == Player.m_localPlayer)
+            {
+                float steal = TalentState.GetBonus(thief, TalentEffect.LifeSteal);
+                if (steal > 0f) thief.Heal(hit.GetTotalDamage() * steal / 100f, true);
+            }
         }
         catch (System.Exception error)
         {
@@ -301,4 +308,71 @@ public static class DamagePatch
 
     private static float Both(Player attacker, TalentEffect category, TalentEffect specific) =>
         TalentState.GetBonus(attacker, category) + TalentState.GetBonus(attacker, specific);
+}
+
+[HarmonyPatch(typeof(Player), "UpdateStats")]
+public static class HealthRegenPatch
+{
+    [HarmonyPostfix]
+    public static void Postfix(Player __instance, float dt)
+    {
+        if (__instance != Player.m_localPlayer) return;
+        // A flat amount per second, so each update heals its share of it.
+        float regen = TalentState.GetBonus(__instance, TalentEffect.HealthRegen);
+        if (regen > 0f) __instance.Heal(regen * dt, false);
+    }
+}
+
+[HarmonyPatch(typeof(SEMan), nameof(SEMan.ModifyStaminaRegen))]
+public static class StaminaRegenPatch
+{
+    [HarmonyPostfix]
+    public static void Postfix(SEMan __instance, ref float staminaMultiplier)
+    {
+        Player player = Player.m_localPlayer;
+        // Only the local player's own status effects manager.
+        if (player == null || player.GetSEMan() != __instance) return;
+        float bonus = TalentState.GetBonus(player, TalentEffect.StaminaRegen);
+        if (bonus > 0f) staminaMultiplier *= 1f + bonus / 100f;
+    }
+}
+
+/// <summary>
+/// The ammo that a shot took goes back into the inventory with the talent's chance.
+/// </summary>
+[HarmonyPatch(typeof(Attack), "UseAmmo")]
+public static class AmmoSavePatch
+{
+    [HarmonyPostfix]
+    public static void Postfix(Attack __instance, ref ItemDrop.ItemData ammoItem, bool __result)
+    {
+        try
+        {
+            if (!__result || ammoItem == null || __instance.m_character != Player.m_localPlayer) return;
+            float chance = TalentState.GetBonus(Player.m_localPlayer, TalentEffect.AmmoSave);
+            if (chance <= 0f || Random.value * 100f >= chance) return;
+            ItemDrop.ItemData back = ammoItem.Clone();
+            back.m_stack = 1;
+            __instance.m_character.GetInventory().AddItem(back);
+        }
+        catch (System.Exception error)
+        {
+            TalentForgePlugin.Log.LogWarning($"AmmoSavePatch: {error.Message}");
+        }
+    }
+}
+
+/// <summary>
+/// Swimmer lowers the stamina used while swimming by value × rank percent, at most all of it.
+/// </summary>
+[HarmonyPatch(typeof(Player), nameof(Player.UseStamina))]
+public static class SwimmerPatch
+{
+    [HarmonyPrefix]
+    public static void Prefix(Player __instance, ref float v)
+    {
+        if (__instance != Player.m_localPlayer || !__instance.IsSwimming()) return;
+        int swimmer = TalentState.PerkRank(__instance, TalentPerk.Swimmer);
+        if (swimmer > 0) v *= 1f - Mathf.Min(1f, Perks.Value(TalentPerk.Swimmer) * swimmer / 100f);
+    }
 }

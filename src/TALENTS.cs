@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using BepInEx;
 using BepInEx.Configuration;
+using BepInEx.Logging;
 using Jotunn.Managers;
 using Jotunn.Utils;
 using UnityEngine;
@@ -11,6 +12,74 @@ using UnityEngine.UI;
 
 namespace TalentForge
 {
+    /// <summary>
+    /// The BepInEx entry point: binds the settings, builds the tree, applies the patches and opens the
+    /// window on its hotkey.
+    /// </summary>
+    [BepInPlugin(PluginGUID, PluginName, PluginVersion)]
+    [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Minor)]
+    public class TalentForgePlugin : BaseUnityPlugin
+    {
+        public const string PluginGUID = "TalentForge";
+        public const string PluginName = "TalentForge";
+        public const string PluginVersion = "1.0.0";
+
+        public static ManualLogSource Log;
+        private static TalentForgePlugin _instance;
+
+        public static ConfigEntry<int> PointsPerLevel, PointsPerBoss, PointsPerPrestigeRank;
+        public static ConfigEntry<int> CostMinor, CostNotable, CostKeystone, MaxRankNotable, MaxRankKeystone;
+        public static ConfigEntry<float> NotableMultiplier, KeystoneMultiplier;
+        public static ConfigEntry<string> Language;
+        public static ConfigEntry<KeyCode> Hotkey;
+        public static ConfigEntry<bool> ShowInventoryButton;
+        public static ConfigEntry<float> InventoryButtonOffsetX, InventoryButtonOffsetY;
+
+        /// A server-wide setting: admin only, so the server's value reaches every client.
+        public static ConfigEntry<T> BindSynced<T>(string section, string key, T value, T min, T max, string description) where T : IComparable
+        {
+            return _instance.Config.Bind(section, key, value, new ConfigDescription(description,
+                new AcceptableValueRange<T>(min, max), new ConfigurationManagerAttributes { IsAdminOnly = true }));
+        }
+
+        private void Awake()
+        {
+            _instance = this;
+            Log = Logger;
+
+            const string points = "1 - Points", tiers = "3 - Tiers", client = "4 - Client";
+            PointsPerLevel = BindSynced(points, "Points per level", 2, 0, 100, "Talent points for each skill level.");
+            PointsPerBoss = BindSynced(points, "Points per boss", 5, 0, 100, "Talent points for each defeated boss.");
+            PointsPerPrestigeRank = BindSynced(points, "Points per prestige rank", 10, 0, 100, "Talent points for each prestige rank.");
+            CostMinor = BindSynced(tiers, "Minor cost", 1, 0, 100, "Points one rank of a minor node costs.");
+            CostNotable = BindSynced(tiers, "Notable cost", 2, 0, 100, "Points one rank of a notable node costs.");
+            CostKeystone = BindSynced(tiers, "Keystone cost", 3, 0, 100, "Points one rank of a keystone node costs.");
+            MaxRankNotable = BindSynced(tiers, "Notable max rank", 3, 1, 10, "How many times a notable node can be taken.");
+            MaxRankKeystone = BindSynced(tiers, "Keystone max rank", 3, 1, 10, "How many times a keystone node can be taken.");
+            NotableMultiplier = BindSynced(tiers, "Notable multiplier", 1.5f, 0f, 100f, "What a notable node's values are multiplied by.");
+            KeystoneMultiplier = BindSynced(tiers, "Keystone multiplier", 2f, 0f, 100f, "What a keystone node's values are multiplied by.");
+
+            Language = Config.Bind(client, "Language", "auto", "\"auto\" follows the game's language; or a code such as \"pt\".");
+            Hotkey = Config.Bind(client, "Hotkey", KeyCode.K, "Opens and closes the talent tree.");
+            ShowInventoryButton = Config.Bind(client, "Show inventory button", true, "Adds a Talents button beside Skills in the inventory.");
+            InventoryButtonOffsetX = Config.Bind(client, "Inventory button offset X", 0f, "Moves the Talents button right.");
+            InventoryButtonOffsetY = Config.Bind(client, "Inventory button offset Y", 0f, "Moves the Talents button up.");
+
+            TalentGraph.BindConfig();
+            TalentGraph.Build();
+            new HarmonyLib.Harmony(PluginGUID).PatchAll(typeof(TalentForgePlugin).Assembly);
+            // Bonus totals are cached from these settings, so any change drops them.
+            Config.SettingChanged += (sender, args) => TalentState.ClearCache();
+            Log.LogInfo($"{PluginName} {PluginVersion}: {TalentGraph.All.Count} nodes.");
+        }
+
+        private void Update()
+        {
+            if (Input.GetKeyDown(Hotkey.Value) && Player.m_localPlayer != null) TalentWindow.Toggle();
+            TalentWindow.Tick();
+        }
+    }
+
     /// <summary>
     /// A selected node is stored on the player as its id, repeated once per rank.
     /// </summary>

@@ -3,7 +3,7 @@ namespace TalentForge
     /// <summary>
     /// Three node sizes, smallest first, that the window shows as Minor, Notable and Keystone.
     /// </summary>
-    public enum NodeTier { Minor, Notable, Keystone }
+    public enum NodeTier { Minor, Notable, Keystone, Passive }
 
     /// <summary>
     /// Stat bonuses a talent node can grant. Each member has a display label in LocPt.Data in the
