@@ -54,10 +54,10 @@ public static class Host
             Assert.True(TalentActions.TryAllocate(player, TalentGraph.Nodes[id], out string message), message);
     }
 
-    /// The spine of an arm from ring 2 to the given ring.
-    public static void TakeSpine(Player player, int arm, int toRing = 11)
+    /// The spine of an arm between the given rings.
+    public static void TakeSpine(Player player, int arm, int toRing = 11, int fromRing = 2)
     {
-        for (int ring = 2; ring <= toRing; ring++) Take(player, $"t{arm}_s{ring}");
+        for (int ring = fromRing; ring <= toRing; ring++) Take(player, $"t{arm}_s{ring}");
     }
 
     /// Runs body with the setting at value, then puts it back.

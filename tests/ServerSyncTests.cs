@@ -26,8 +26,10 @@ public class ServerSyncTests
     [Fact]
     public void AnotherPlayerObjectReadsTheTalentsThroughTheZdo()
     {
+        // As when the game loads the player's profile before spawning it.
         Player player = Host.Start();
-        Host.TakeSpine(player, 0, 3);
+        player.m_customData[TalentState.CustomKey] = "t0_s2,t0_s3";
+        player.OnSpawned();
         var seen = new GameObject("Remote", typeof(ZNetView), typeof(Player)).GetComponent<Player>();
         seen.GetComponent<ZNetView>().StandInSetZDO(player.GetComponent<ZNetView>().GetZDO());
         seen.GetInventory().AddItem(new ItemDrop.ItemData { m_equipped = true, m_shared = { m_name = "Helmet", m_armor = 10f } });
