@@ -51,6 +51,7 @@ namespace TalentForge
             PointsPerLevel = BindSynced(points, "Points per level", 2, 0, 100, "Talent points for each skill level.");
             PointsPerBoss = BindSynced(points, "Points per boss", 5, 0, 100, "Talent points for each defeated boss.");
             PointsPerPrestigeRank = BindSynced(points, "Points per prestige rank", 10, 0, 100, "Talent points for each prestige rank.");
+            TalentGraph.BindConfig();
             CostMinor = BindSynced(tiers, "Minor cost", 1, 0, 100, "Points one rank of a minor node costs.");
             CostNotable = BindSynced(tiers, "Notable cost", 2, 0, 100, "Points one rank of a notable node costs.");
             CostKeystone = BindSynced(tiers, "Keystone cost", 3, 0, 100, "Points one rank of a keystone node costs.");
@@ -65,7 +66,6 @@ namespace TalentForge
             InventoryButtonOffsetX = Config.Bind(client, "Inventory button offset X", 0f, "Moves the Talents button right.");
             InventoryButtonOffsetY = Config.Bind(client, "Inventory button offset Y", 0f, "Moves the Talents button up.");
 
-            TalentGraph.BindConfig();
             TalentGraph.Build();
             new HarmonyLib.Harmony(PluginGUID).PatchAll(typeof(TalentForgePlugin).Assembly);
             // Bonus totals are cached from these settings, so any change drops them.

@@ -30,7 +30,9 @@ public static class Host
         {
             if (_plugin == null)
             {
-                Paths.ConfigPath = Directory.CreateTempSubdirectory("talentforge-tests-").FullName;
+                string folder = Directory.CreateTempSubdirectory("talentforge-tests-").FullName;
+                AppDomain.CurrentDomain.ProcessExit += (sender, args) => Directory.Delete(folder, true);
+                Paths.ConfigPath = folder;
                 _plugin = (TalentForgePlugin)StandInLoader.Load(typeof(TalentForgePlugin).Assembly.Location).Single();
             }
             return _plugin;

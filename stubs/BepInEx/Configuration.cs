@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
 
 namespace BepInEx.Configuration
@@ -56,7 +57,7 @@ namespace BepInEx.Configuration
 		{
 			var sb = new StringBuilder();
 			string section = null;
-			foreach (ConfigEntryBase entry in _entries)
+			foreach (ConfigEntryBase entry in _entries.OrderBy(e => e.Section, StringComparer.Ordinal))
 			{
 				if (entry.Section != section) sb.Append(section == null ? "" : "\n").Append('[').Append(section = entry.Section).Append("]\n");
 				sb.Append("\n## ").Append(entry.Description.Description).Append('\n')

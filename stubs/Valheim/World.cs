@@ -79,6 +79,7 @@ public class Attack
 	public bool StandInShoot() => UseAmmo(out _);
 }
 
+// Each resource declares its own RPC: the plug-in patches each type's method, so they can't share a base class's.
 public class TreeBase : MonoBehaviour
 {
 	public float m_health = 100f;
