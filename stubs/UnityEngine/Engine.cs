@@ -18,7 +18,7 @@ namespace UnityEngine
 		}
 	}
 
-	public enum KeyCode { None, Escape, Return, Space, B, K, P, T, F1, F2 }
+	public enum KeyCode { None, Escape, K }
 
 	public static class Input
 	{
@@ -66,10 +66,9 @@ namespace UnityEngine
 	public class Sprite : Object
 	{
 		public Texture2D texture { get; private set; }
-		public Rect rect { get; private set; }
 
 		public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-			new Sprite { texture = texture, rect = rect };
+			new Sprite { texture = texture };
 	}
 
 	public class Font : Object

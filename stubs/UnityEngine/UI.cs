@@ -47,8 +47,6 @@ namespace UnityEngine.UI
 
 	public struct Navigation
 	{
-		public enum Mode { None, Horizontal, Vertical, Automatic, Explicit }
-		public Mode mode { get; set; }
 	}
 
 	public class Selectable : MonoBehaviour
@@ -78,7 +76,7 @@ namespace UnityEngine.UI
 
 	public class InputField : Selectable
 	{
-		public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
+		public enum ContentType { Standard, IntegerNumber, Password }
 		public class OnChangeEvent : UnityEvent<string> { }
 		string _text = string.Empty;
 

@@ -17,7 +17,6 @@ public class Character : MonoBehaviour
 
 	protected virtual void Awake() => m_seman = new SEMan(this);
 
-	public float GetHealth() => m_health;
 	public virtual float GetMaxHealth() => m_maxHealth;
 	public float GetHealthPercentage() => m_health / GetMaxHealth();
 	public void Heal(float hp, bool showText = true) => m_health = Mathf.Min(m_health + hp, GetMaxHealth());
@@ -102,13 +101,6 @@ public class Player : Humanoid
 		return stamina;
 	}
 
-	public float GetMaxEitr()
-	{
-		GetTotalFoodValue(out _, out _, out float eitr);
-		return eitr;
-	}
-
-	public float GetStamina() => m_stamina;
 	public float GetEitr() => m_eitr;
 
 	[MethodImpl(MethodImplOptions.NoInlining)]

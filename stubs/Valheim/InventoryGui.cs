@@ -43,8 +43,4 @@ public class InventoryGui : MonoBehaviour
 
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	public void Show(Container container, int activeGroup = 1) => m_player.SetActive(true);
-
-	public void Hide() => m_player.SetActive(false);
-
-	public bool IsShown() => m_player.activeSelf;
 }
