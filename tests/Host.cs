@@ -82,7 +82,7 @@ public static class Host
     }
 
     public static string[] Texts() => Front.GetComponentsInChildren<Text>().Select(t => t.text).ToArray();
-    public static string PointsLine() => Texts().First(t => t.StartsWith(Loc.T("Points: {0} available  /  {1} total  ({2} spent)").Substring(0, 6)));
+    public static string PointsLine() => Texts().First(t => t.StartsWith("Points:"));
     /// The info line under the tree, 262 units below the panel's centre.
     public static string Info() => Front.GetComponentsInChildren<Text>().First(t => t.rectTransform.anchoredPosition.y == -262f).text;
     public static NodeView Node(string id) => Front.GetComponentsInChildren<NodeView>().First(v => v.Id == id);

@@ -29,8 +29,7 @@ public class PluginTests
         var patchClasses = typeof(TalentForgePlugin).Assembly.GetTypes().Where(t => t.GetCustomAttributes<HarmonyPatch>().Any()).ToHashSet();
         var applied = Harmony.GetAllPatchedMethods().Select(Harmony.GetPatchInfo)
             .SelectMany(info => info.Prefixes.Concat(info.Postfixes)).Select(p => p.PatchMethod.DeclaringType).ToHashSet();
-        Assert.Superset(patchClasses, applied);
-        Assert.Equal(patchClasses.Count, applied.Count);
+        Assert.True(patchClasses.SetEquals(applied));
 
         Assert.Equal(313, TalentGraph.All.Count);
         Assert.Equal(1 + 13 * 20, TalentGraph.All.Count(n => n.Group != "Crossroads"));
