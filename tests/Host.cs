@@ -89,8 +89,7 @@ public static class Host
     public static void ClickNode(string id, bool right = false) => Node(id).OnPointerClick(right ? Right : Left);
 
     /// Clicks the window's button with this English label, including those in the hidden builds panel.
-    public static void Click(string label) =>
-        Front.GetComponentsInChildren<Button>(true).First(b => b.GetComponentInChildren<Text>(true).text == Loc.T(label)).OnPointerClick(Left);
+    public static void Click(string label) => ButtonsLabelled(label).First().OnPointerClick(Left);
 
     public static Button[] ButtonsLabelled(string label) =>
         Front.GetComponentsInChildren<Button>(true).Where(b => b.GetComponentInChildren<Text>(true).text == Loc.T(label)).ToArray();
