@@ -111,7 +111,7 @@ namespace TalentForge
             ranks = new Dictionary<string, int>();
             foreach (string entry in raw.Split(','))
             {
-                if (entry.Length == 0 || entry == "origin") continue;
+                if (entry.Length == 0 || entry == TalentGraph.OriginId) continue;
                 if (!TalentGraph.Nodes.TryGetValue(entry, out TalentNode node)) continue;
                 ranks.TryGetValue(entry, out var current);
                 // Repeated ids count as ranks, capped at the node's MaxRank; extra repeats are
@@ -133,7 +133,7 @@ namespace TalentForge
             var ranks = ParseRanks(raw);
             var reached = new HashSet<string>();
             var queue = new Queue<string>();
-            queue.Enqueue("origin");
+            queue.Enqueue(TalentGraph.OriginId);
             // Breadth-first walk from "origin" that only steps onto nodes the player holds, so a
             // node survives only if a chain of held nodes links it back to the origin.
             while (queue.Count > 0)

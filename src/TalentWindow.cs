@@ -403,7 +403,7 @@ namespace TalentForge
             {
                 // The origin counts as owned, so an edge glows once both ends are the origin or
                 // taken.
-                bool hot = (e.A == "origin" || owned.Contains(e.A)) && (e.B == "origin" || owned.Contains(e.B));
+                bool hot = (e.A == TalentGraph.OriginId || owned.Contains(e.A)) && (e.B == TalentGraph.OriginId || owned.Contains(e.B));
                 e.Image.color = hot ? new Color(1f, 0.72f, 0.25f, 1f) : new Color(0.3f, 0.3f, 0.32f, 0.9f);
             }
             _infoText.text = _lastMessage;
