@@ -410,7 +410,7 @@ namespace TalentForge
         }
 
         /// <summary>The tier for a template's tier letter.</summary>
-        private static NodeTier T(char c)
+        private static NodeTier TierOf(char c)
         {
             switch (c)
             {
@@ -426,7 +426,7 @@ namespace TalentForge
             // The name is everything before the first '|'.
             string[] parts = entry.Split('|');
             // parts[1][0] is the tier letter. Anything other than 'n' or 'k' becomes a minor node.
-            AddNode(id, parts[0], group, T(parts[1][0]), pos, parts[2]);
+            AddNode(id, parts[0], group, TierOf(parts[1][0]), pos, parts[2]);
         }
 
         /// <summary>Rewrites a tier's role letters into this arm's own stats: P becomes the arm's primary, C its second,
