@@ -221,13 +221,10 @@ namespace TalentForge
 						Seg(2, 32, 12, 32, 3),
 						Seg(52, 32, 62, 32, 3));
 				case TalentEffect.MagicDamage:
-				{
-					Shape star = Poly(
+					return Poly(
 						32, 62, 38, 38, 62, 32,
 						38, 26, 32, 2, 26, 26,
 						2, 32, 26, 38);
-					return star;
-				}
 				case TalentEffect.ElementalDamage:
 					return Poly(
 						32, 62, 41, 48, 47, 36, 45, 22, 37, 6, 32, 15,

@@ -457,11 +457,10 @@ namespace TalentForge
 
             AddNode(OriginId, "Origin", "Origin", NodeTier.Minor, Vector2.zero, null).IsOrigin = true;
 
-            var arms = Arms;
-            int n = arms.Length;
+            int n = Arms.Length;
             for (int i = 0; i < n; i++)
             {
-                Arm arm = arms[i];
+                Arm arm = Arms[i];
                 // The first arm points straight up and the rest go clockwise, evenly spaced. With
                 // 13 arms they sit about 27.7° apart.
                 float angle = 90f - i * 360f / n;

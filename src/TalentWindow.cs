@@ -189,17 +189,16 @@ namespace TalentForge
             // starts zoomed out.
             _content.localScale = new Vector3(DefaultScale, DefaultScale, 1f);
             _content.anchoredPosition = new Vector2(0f, DefaultOffsetY);
-            var pan = viewport.gameObject.AddComponent<PanZoom>();
-            pan.Content = _content;
-            _pan = pan;
+            _pan = viewport.gameObject.AddComponent<PanZoom>();
+            _pan.Content = _content;
 
             // Edges are created first so that later siblings, the labels and the nodes, draw over
             // them and get the clicks.
             BuildEdges();
             BuildNodes();
             // _labels exists only after BuildNodes, so this assignment has to follow that call.
-            pan.Labels = _labels.gameObject;
-            pan.UpdateLabels();
+            _pan.Labels = _labels.gameObject;
+            _pan.UpdateLabels();
 
             _infoText = AddText(t, string.Empty, 0f, -262f, 16, Color.white, 980f, 70f);
             BuildControls(t, gui, half);
