@@ -245,9 +245,7 @@ namespace TalentForge
 				case TalentEffect.MaxStamina:
 					return Poly(39, 62, 13, 32, 28, 32, 22, 2, 51, 36, 35, 36);
 				case TalentEffect.MaxEitr:
-					return Union(
-						Poly(32, 62, 52, 36, 32, 2, 12, 36),
-						Rotate(Poly(32, 62, 52, 36, 32, 2, 12, 36), 0));
+					return Poly(32, 62, 52, 36, 32, 2, 12, 36);
 				case TalentEffect.RunSpeed:
 					return Union(
 						Seg(10, 52, 28, 32, 7),
