@@ -384,8 +384,8 @@ namespace TalentForge
                     view.Icon.color = isOwned ? Color.white : avail ? new Color(1f, 1f, 1f, 0.9f) : new Color(0.65f, 0.65f, 0.68f, 0.7f);
                 }
                 if (n.IsOrigin) view.Fill.color = new Color(1f, 0.85f, 0.4f);
-                else if (owned.Contains(n.Id)) view.Fill.color = color;
-                else if (TalentGraph.IsAvailable(n, owned))
+                else if (isOwned) view.Fill.color = color;
+                else if (avail)
                 {
                     // An available node is lit less when its cost exceeds the free points. With a
                     // group colour of (1,0.5,0), lit 0.6 gives (0.72,0.42,0.12) and lit 0.35 gives
