@@ -93,14 +93,14 @@ namespace TalentForge
 				}
 			}
 
-			Button buttonValue = go.GetComponent<Button>();
-			var spriteState = buttonValue.spriteState;
-			var navigation = buttonValue.navigation;
+			Button clonedButton = go.GetComponent<Button>();
+			var spriteState = clonedButton.spriteState;
+			var navigation = clonedButton.navigation;
 
 			// The clone carries the host button's persistent listeners, such
 			// as OnOpenSkills. Replacing the Button component drops them while
 			// keeping its navigation and sprite states.
-			UnityEngine.Object.DestroyImmediate(buttonValue);
+			UnityEngine.Object.DestroyImmediate(clonedButton);
 			Button button = go.AddComponent<Button>();
 			button.navigation = navigation;
 			button.spriteState = spriteState;
